@@ -31,9 +31,10 @@ public class ManagerTests
         using var process = Process.Start(info)!;
         process.StandardInput.Write(input);
         process.StandardInput.Close();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
+        var output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(30000))
+            process.Kill();
+        return (process.ExitCode, output.Result);
     }
 
     private static XElement Settings(string dir) => XDocument.Load(Path.Combine(dir, "settings.xml")).Root!;
