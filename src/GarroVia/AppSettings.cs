@@ -52,7 +52,7 @@ internal class AppSettings
 
         DefaultLanguage = ReadString(root, DefaultLanguage, "language");
         adminLogin = ReadString(root, adminLogin, "adminLogin", "adminUser");
-        adminPassword = Decrypt(ReadString(root, string.Empty, "adminPassword"));
+        adminPassword = Decrypt(ReadString(root, Encrypt(adminPassword), "adminPassword"));
         portHttp = ReadInt(root, portHttp, "portHttp");
         serviceAddress = ReadString(root, serviceAddress, "serviceAddress");
         useHttps = ReadBool(root, useHttps, "useHttps");

@@ -157,5 +157,9 @@ public class ManagerTests
         Assert.Contains("Unknown action.", output);
         Assert.Contains("HTTPS port changed to 9090.", output);
         Assert.Equal("9090", Settings(dir).Element("portHttp")!.Value);
+
+        (code, output) = Run(dir, "7\n");
+        Assert.Equal(0, code);
+        Assert.Contains("Unknown action.", output);
     }
 }

@@ -27,7 +27,7 @@ internal class Program
             var action = Console.ReadLine();
             Console.WriteLine();
 
-            if (action == "0")
+            if (action == "0" || action is null)
                 return 0;
 
             var result = action switch
