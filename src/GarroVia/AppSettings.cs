@@ -34,9 +34,9 @@ internal class AppSettings
     public int CountThreadImport { get; set; } = Environment.ProcessorCount;
     private readonly string nameFileSettings = "settings.xml";
 
-    public AppSettings(string str)
+    public AppSettings(string directory)
     {
-        fileSettings = Path.Combine(str, nameFileSettings);
+        fileSettings = Path.Combine(directory, nameFileSettings);
         LoadSettings();
     }
 
