@@ -30,7 +30,7 @@ internal class Program
             if (action == "0" || action is null)
                 return 0;
 
-            var result = action switch
+            _ = action switch
             {
                 "1" => SetHttpPort(null),
                 "2" => InstallAndStartService(),
